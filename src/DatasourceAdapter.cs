@@ -63,8 +63,8 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
             BriritiaExporterSettings lSettings = JsonConvert.DeserializeObject<BriritiaExporterSettings>(JsonDatasourceSettings);
             // This check runs before the exporter is located, so a missing folder setting fails
             // before any file or certificate work is done. JsonConvert returns null for an empty
-            // or "null" string, so lSettings can be null here.
-            if (String.IsNullOrEmpty(lSettings.BriritiaFolder))
+            // or "null" string, which fails here too.
+            if (String.IsNullOrEmpty(lSettings?.BriritiaFolder))
             {
                 throw new ArgumentException("BriritiaFolder");
             }
