@@ -93,13 +93,15 @@ public class TextFileDatasourceTests : IDisposable
         Assert.Equal(new[] { "1", "2", "4" }, records.Select(r => r["0"]));
         Assert.Equal("Lange Haven 2", records[1]["2"]);
         Assert.Contains("First line contains header, skipped", logs);
-        Assert.Equal((6, 6), progress.Last());
+        Assert.Equal(new[] { (4, 6), (6, 6), (6, 6) }, progress);
     }
 
-    [Fact]
-    public void ReadNextData_KeepsTextInTheEncodingOfTheByteOrderMark()
+    [Theory]
+    [InlineData("Name;City\nJan;Liège\n", "utf-8")] // with its byte-order mark
+    [InlineData("+/v8-Name;City\nJan;Li+AOg-ge\n", "us-ascii")] // UTF-7, which the reader itself does not detect
+    public void ReadNextData_KeepsTextInTheEncodingOfTheByteOrderMark(string content, string encoding)
     {
-        var records = readAll(initialize("Name;City\nJan;Liège\n", new UTF8Encoding(true)));
+        var records = readAll(initialize(content, Encoding.GetEncoding(encoding)));
         Assert.Equal("Liège", records.Single()["1"]);
     }
 
