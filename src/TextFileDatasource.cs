@@ -23,6 +23,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
 
         private int _skip;
         private int _target = -1;
+        private string _buffer = "";
 
         protected override object DatasourceGetInfo(string JsonDatasourceGetInfoRequest)
         {
@@ -81,6 +82,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
         protected override void DatasourcePrepareForRead()
         {
             _skip = 0;
+            _buffer = "";
             // The first line fixes the expected column count. getRecordsFromLines rejects or joins
             // lines that differ from it.
             string line = File.ReadLines(_settings.FileName, _encoding).First();
@@ -244,8 +246,8 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
             if (bom[0] == 0xff && bom[1] == 0xfe) { return Encoding.Unicode; }
             if (bom[0] == 0xfe && bom[1] == 0xff) { return Encoding.BigEndianUnicode; }
             if (bom[0] == 0x00 && bom[1] == 0x00 && bom[2] == 0xfe && bom[3] == 0xff) { return Encoding.UTF32; }
-            // Files without a recognised BOM are read as ASCII.
-            return Encoding.ASCII;
+            // Files without a recognised BOM are read as UTF-8, which reads plain ASCII the same.
+            return Encoding.UTF8;
         }
 
         private IEnumerable<BracketPair> getCommonBracketPairs()
@@ -333,11 +335,17 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                     int endBracketIndex = 0;
                     while (!done)
                     {
-                        // Bracket mode only collects text inside start/end pairs; anything between
-                        // a closing bracket and the next opening bracket, unbracketed fields
-                        // included, is never returned.
+                        // Bracket mode collects text inside start/end pairs; a field that ends at a
+                        // delimiter before the next opening bracket, or the rest of the line when no
+                        // opening bracket is left, is unbracketed and taken as it stands.
                         int startBracketIndex = lineToSearch.IndexOf(BracketPair.StartDelimiter, startBracketIndexToSearch);
-                        if (startBracketIndex >= 0)
+                        int delimiterIndex = lineToSearch.IndexOf(_settings.Delimiter.Value);
+                        if (delimiterIndex >= 0 && (startBracketIndex < 0 || delimiterIndex < startBracketIndex))
+                        {
+                            data.Add(lineToSearch.Substring(0, delimiterIndex));
+                            lineToSearch = lineToSearch.Substring(delimiterIndex + 1);
+                        }
+                        else if (startBracketIndex >= 0)
                         {
                             int endBracketIndexSearchStartPosition = startBracketIndex + 1;
                             bool lastPosition = false;
@@ -386,6 +394,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                         else
                         {
                             fireLog(DatasourceLogLevel.Trace, string.Format("StartDelimiter \"{0}\" not found. Done.", BracketPair.StartDelimiter));
+                            data.Add(lineToSearch);
                             done = true;
                         }
                     }
@@ -545,7 +554,8 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
         protected List<string> getRecordsFromLines(List<string> lines)
         {
             var records = new List<string>();
-            string buffer = "";
+            // A fragment buffered at the end of the previous portion is joined with this one.
+            string buffer = _buffer;
 
             for (int i = 0; i < lines.Count(); i++)
             {
@@ -606,8 +616,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                     }
                 }
             }
-            // A fragment still buffered at the end of a portion is lost, because the buffer does
-            // not carry over between calls.
+            _buffer = buffer;
             return records;
         }
     }

@@ -87,27 +87,29 @@ public class TextFileDatasourceTests : IDisposable
         datasource.Log += (level, message) => logs.Add(message);
         datasource.ProgressInfo += (message, current, total) => progress.Add((current, total));
 
-        var records = readAll(datasource, 3);
+        var records = readAll(datasource, 2); // the split record falls across two portions
 
         Assert.Equal(5, datasource.GetTotalRecords());
         Assert.Equal(new[] { "1", "2", "4" }, records.Select(r => r["0"]));
         Assert.Equal("Lange Haven 2", records[1]["2"]);
         Assert.Contains("First line contains header, skipped", logs);
-        Assert.Equal(new[] { (4, 6), (6, 6), (6, 6) }, progress);
+        Assert.Equal(new[] { (3, 6), (5, 6), (6, 6), (6, 6) }, progress);
     }
 
     [Theory]
     [InlineData("Name;City\nJan;Liège\n", "utf-8")] // with its byte-order mark
+    [InlineData("Name;City\nJan;Liège\n", null)] // UTF-8 without one
     [InlineData("+/v8-Name;City\nJan;Li+AOg-ge\n", "us-ascii")] // UTF-7, which the reader itself does not detect
-    public void ReadNextData_KeepsTextInTheEncodingOfTheByteOrderMark(string content, string encoding)
+    public void ReadNextData_KeepsTextInItsEncoding(string content, string encoding)
     {
-        var records = readAll(initialize(content, Encoding.GetEncoding(encoding)));
+        var records = readAll(initialize(content, encoding == null ? null : Encoding.GetEncoding(encoding)));
         Assert.Equal("Liège", records.Single()["1"]);
     }
 
     [Theory]
     [InlineData("Name,City\nJan,\"Delft, Centrum\"\n")]
     [InlineData("(Name),(City)\n(Jan),(Delft, Centrum)\n")]
+    [InlineData("Name,City,Nr,Note\n\"Jan\",\"Delft, Centrum\",7,\"x\"\n")] // quoted and unquoted fields in one row
     public void ReadNextData_KeepsTheDelimiterInsideQuotesOrBrackets(string content)
     {
         Assert.Equal("Delft, Centrum", readAll(initialize(content)).Single()["1"]);
