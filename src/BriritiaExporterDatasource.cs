@@ -94,7 +94,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
             return JsonDatasourceSettings;
         }
 
-        private void createExportFile(string BriritiaFolder, string ExporterApplicationPath)
+        private void createExportFile(string DatabaseFolder, string ExporterApplicationPath)
         {
             // The export lives in the shared temp folder under a fixed name, so every instance
             // running under the same user reuses and replaces the same file.
@@ -123,7 +123,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                 processStartInfo.RedirectStandardOutput = true;
                 processStartInfo.CreateNoWindow = true;
                 processStartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                processStartInfo.WorkingDirectory = BriritiaFolder;
+                processStartInfo.WorkingDirectory = DatabaseFolder;
 
                 // The exporter's standard output is copied line by line into the temp file. Output
                 // must be redirected and UseShellExecute must be false, or StandardOutput is

@@ -117,7 +117,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
             // Each call rereads the file from the start and skips the lines already consumed.
             List<string> lines = File.ReadLines(_settings.FileName, _encoding).Skip(_skip).Take(Portion).ToList();
             _skip += lines.Count();
-            var prep = getRecordsFromLines(lines)
+            var records = getRecordsFromLines(lines)
                 .Where(l => !string.IsNullOrEmpty(l))
                 .Select(l => getDelimitedDataFromLine(l, _settings.BracketPair))
                 .Where(d => d != null)
@@ -135,7 +135,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                 fireProgressInfo("Finished reading file", _skip, _target);
             }
 
-            return prep;
+            return records;
         }
 
         protected override void DatasourceFinalize()
@@ -161,9 +161,9 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                     .Count(l => l.Count(s => s == sep) > 0);
                 // Percentage of lines containing the separator at least once. Example: 6 of 10
                 // lines gives 60%, which is accepted.
-                var labelPct = (int)Math.Round((double)(100 * occurences) / (double)totalLines);
-                fireLog(DatasourceLogLevel.Verbose, string.Format("Common delimiter={0}, occurs={1}, count={2} is {3}%, minimum {4}% .", ((CommonFieldDelimiterType)item).ToString(), occurences, totalLines, labelPct, constCommonDelimiterMinimumPercentage));
-                if (labelPct >= constCommonDelimiterMinimumPercentage)
+                var pct = (int)Math.Round((double)(100 * occurences) / (double)totalLines);
+                fireLog(DatasourceLogLevel.Verbose, string.Format("Common delimiter={0}, occurs={1}, count={2} is {3}%, minimum {4}% .", ((CommonFieldDelimiterType)item).ToString(), occurences, totalLines, pct, constCommonDelimiterMinimumPercentage));
+                if (pct >= constCommonDelimiterMinimumPercentage)
                 {
                     fireLog(DatasourceLogLevel.Debug, string.Format("Common delimiter set: {0}", ((CommonFieldDelimiterType)item).ToString()));
                     return Convert.ToChar((CommonFieldDelimiterType)item);
@@ -214,11 +214,11 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
 
             foreach (var pair in common)
             {
-                var containsBracketsPct = File.ReadLines(_settings.FileName, _encoding).Skip(skip).Count(l => lineContainsBracketPair(l, pair));
+                var linesContainBracketPairs = File.ReadLines(_settings.FileName, _encoding).Skip(skip).Count(l => lineContainsBracketPair(l, pair));
 
                 // Example: 3 bracketed lines out of 11 gives 27%, which passes the 20% minimum.
-                var pct = (int)Math.Round((double)(100 * containsBracketsPct) / (double)totalLines);
-                fireLog(DatasourceLogLevel.Verbose, string.Format("Test Bracket delimiter={0}, linesContainBracketPairs={1}, lines={2} is {3}%, minimum {4}% .", JsonConvert.SerializeObject(pair), containsBracketsPct, totalLines, pct, constBracketPairMinimumPercentage));
+                var pct = (int)Math.Round((double)(100 * linesContainBracketPairs) / (double)totalLines);
+                fireLog(DatasourceLogLevel.Verbose, string.Format("Test Bracket delimiter={0}, linesContainBracketPairs={1}, lines={2} is {3}%, minimum {4}% .", JsonConvert.SerializeObject(pair), linesContainBracketPairs, totalLines, pct, constBracketPairMinimumPercentage));
 
                 if (pct >= constBracketPairMinimumPercentage)
                 {
@@ -511,7 +511,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
 
                 // If a row has fewer columns than Column, the index throws and the catch makes the
                 // whole column non-phone.
-                var containsPhoneNumber = linesToCheck.Skip(skip)
+                var phoneNumberCount = linesToCheck.Skip(skip)
                     .Select(l => getDelimitedDataFromLine(l, _settings.BracketPair))
                     .Where(d => d != null)
                     .Select(e => IsPhoneNumber(e[Column]))
@@ -519,9 +519,9 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                 // The denominator includes the header line, so the percentage is slightly low.
                 // Example: 10 hits among 101 sample lines gives 10%, just enough to meet the 10%
                 // minimum.
-                var labelPct = (int)Math.Round((double)(100 * containsPhoneNumber) / (double)totalLines);
-                fireLog(DatasourceLogLevel.Verbose, string.Format("Column {0}: phonenumbers={1}, lines={2} is {3}%, minimum {4}% .", Column, containsPhoneNumber, totalLines, labelPct, constPhoneNumberMinimumPercentage));
-                return labelPct >= constPhoneNumberMinimumPercentage;
+                var pct = (int)Math.Round((double)(100 * phoneNumberCount) / (double)totalLines);
+                fireLog(DatasourceLogLevel.Verbose, string.Format("Column {0}: phonenumbers={1}, lines={2} is {3}%, minimum {4}% .", Column, phoneNumberCount, totalLines, pct, constPhoneNumberMinimumPercentage));
+                return pct >= constPhoneNumberMinimumPercentage;
             }
             catch (Exception ex)
             {
