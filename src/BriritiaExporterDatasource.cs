@@ -117,18 +117,18 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
             // may never have existed.
             if (!File.Exists(lFilePath))
             {
-                var processStartInfo = new System.Diagnostics.ProcessStartInfo();
+                var processStartInfo = new ProcessStartInfo();
                 processStartInfo.FileName = ExporterApplicationPath;
                 processStartInfo.UseShellExecute = false;
                 processStartInfo.RedirectStandardOutput = true;
                 processStartInfo.CreateNoWindow = true;
-                processStartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+                processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 processStartInfo.WorkingDirectory = DatabaseFolder;
 
                 // The exporter's standard output is copied line by line into the temp file. Output
                 // must be redirected and UseShellExecute must be false, or StandardOutput is
                 // unavailable.
-                using (var process = System.Diagnostics.Process.Start(processStartInfo))
+                using (var process = Process.Start(processStartInfo))
                 {
                     // CreateText truncates any existing file. The writer is disposed before
                     // WaitForExit, so the file is complete and closed when the exit code is

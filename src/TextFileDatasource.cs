@@ -32,7 +32,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
 
         protected override string DatasourceInitialize(string JsonDatasourceSettings, bool FullImport)
         {
-            fireLog(DatasourceLogLevel.Debug, string.Format("Initialize TextFile datasource."));
+            fireLog(DatasourceLogLevel.Debug, "Initialize TextFile datasource.");
             _settings = JsonConvert.DeserializeObject<TextFileSettings>(JsonDatasourceSettings);
             if (_settings == null) throw new ArgumentException("Invalid TextFile settings.");
             if (_settings.FileName == null) throw new ArgumentNullException("FileName");
@@ -144,8 +144,8 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
 
         private enum CommonFieldDelimiterType
         {
-            Comma = (int)',',
-            Semicolon = (int)';',
+            Comma = ',',
+            Semicolon = ';',
             Tab = 9
         }
 
@@ -154,29 +154,29 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
             var totalLines = File.ReadLines(_settings.FileName, _encoding).Count();
             // Candidates are tried in enum value order (tab 9, comma 44, semicolon 59), and the
             // first reaching 50% of lines wins.
-            foreach (var item in Enum.GetValues(typeof(CommonFieldDelimiterType)))
+            foreach (CommonFieldDelimiterType item in Enum.GetValues(typeof(CommonFieldDelimiterType)))
             {
-                var sep = Convert.ToChar((CommonFieldDelimiterType)item);
+                var sep = (char)item;
                 var occurences = File.ReadLines(_settings.FileName, _encoding)
                     .Count(l => l.Count(s => s == sep) > 0);
                 // Percentage of lines containing the separator at least once. Example: 6 of 10
                 // lines gives 60%, which is accepted.
-                var pct = (int)Math.Round((double)(100 * occurences) / (double)totalLines);
-                fireLog(DatasourceLogLevel.Verbose, string.Format("Common delimiter={0}, occurs={1}, count={2} is {3}%, minimum {4}% .", ((CommonFieldDelimiterType)item).ToString(), occurences, totalLines, pct, constCommonDelimiterMinimumPercentage));
+                var pct = (int)Math.Round((double)(100 * occurences) / totalLines);
+                fireLog(DatasourceLogLevel.Verbose, string.Format("Common delimiter={0}, occurs={1}, count={2} is {3}%, minimum {4}% .", item, occurences, totalLines, pct, constCommonDelimiterMinimumPercentage));
                 if (pct >= constCommonDelimiterMinimumPercentage)
                 {
-                    fireLog(DatasourceLogLevel.Debug, string.Format("Common delimiter set: {0}", ((CommonFieldDelimiterType)item).ToString()));
-                    return Convert.ToChar((CommonFieldDelimiterType)item);
+                    fireLog(DatasourceLogLevel.Debug, string.Format("Common delimiter set: {0}", item));
+                    return sep;
                 }
             }
 
-            fireLog(DatasourceLogLevel.Debug, string.Format("No field delimiter detected. Use default: {0}", CommonFieldDelimiterType.Comma.ToString()));
+            fireLog(DatasourceLogLevel.Debug, string.Format("No field delimiter detected. Use default: {0}", CommonFieldDelimiterType.Comma));
             return ',';
         }
 
         private bool detectIfFirstLineContainsHeader()
         {
-            fireLog(DatasourceLogLevel.Debug, string.Format("Detect first line headers"));
+            fireLog(DatasourceLogLevel.Debug, "Detect first line headers");
             var firstline = File.ReadLines(_settings.FileName, _encoding).First();
             if (!string.IsNullOrEmpty(firstline))
             {
@@ -217,7 +217,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                 var linesContainBracketPairs = File.ReadLines(_settings.FileName, _encoding).Skip(skip).Count(l => lineContainsBracketPair(l, pair));
 
                 // Example: 3 bracketed lines out of 11 gives 27%, which passes the 20% minimum.
-                var pct = (int)Math.Round((double)(100 * linesContainBracketPairs) / (double)totalLines);
+                var pct = (int)Math.Round((double)(100 * linesContainBracketPairs) / totalLines);
                 fireLog(DatasourceLogLevel.Verbose, string.Format("Test Bracket delimiter={0}, linesContainBracketPairs={1}, lines={2} is {3}%, minimum {4}% .", JsonConvert.SerializeObject(pair), linesContainBracketPairs, totalLines, pct, constBracketPairMinimumPercentage));
 
                 if (pct >= constBracketPairMinimumPercentage)
@@ -227,7 +227,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                 }
             }
 
-            fireLog(DatasourceLogLevel.Debug, string.Format("No bracket delimiter detected."));
+            fireLog(DatasourceLogLevel.Debug, "No bracket delimiter detected.");
             return null;
         }
 
@@ -361,16 +361,14 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                                     lastPosition = endBracketIndex == lineToSearch.Length - 1;
                                     if (lastPosition)
                                     {
-                                        string d = lineToSearch.Substring(startBracketIndex + 1, endBracketIndex - startBracketIndex - 1);
-                                        data.Add(d);
+                                        data.Add(lineToSearch.Substring(startBracketIndex + 1, endBracketIndex - startBracketIndex - 1));
                                         done = true;
                                         break;
                                     }
                                     char nextchar = lineToSearch[endBracketIndex + 1];
                                     if (nextchar == _settings.Delimiter)
                                     {
-                                        string d = lineToSearch.Substring(startBracketIndex + 1, endBracketIndex - startBracketIndex - 1);
-                                        data.Add(d);
+                                        data.Add(lineToSearch.Substring(startBracketIndex + 1, endBracketIndex - startBracketIndex - 1));
                                         // Skips the closing bracket and the delimiter after it,
                                         // then searches again from index 0 of the shortened line.
                                         // Example: "(a),(b)" becomes "(b)" after the first field.
@@ -488,14 +486,14 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                     var cols = getColumnsFromLine(firstline);
                     if (cols != null)
                     {
-                        fireLog(DatasourceLogLevel.Trace, string.Format("Column {0} {1}", Column, cols[Column].ToString()));
+                        fireLog(DatasourceLogLevel.Trace, string.Format("Column {0} {1}", Column, cols[Column]));
                         var header = cols[Column].ToLower();
 
                         // The id/code/date test runs before the phone-name test, so a header such
                         // as "phone id" is classed as not a phone column.
                         if (header.Contains("id") || header.Contains("code") || header.Contains("date") || header.Contains("datum"))
                         {
-                            fireLog(DatasourceLogLevel.Trace, string.Format("Column probably contains an id or code."));
+                            fireLog(DatasourceLogLevel.Trace, "Column probably contains an id or code.");
                             return false;
                         }
 
@@ -503,7 +501,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                         // only through "phone".
                         if (header.Contains("phone") || header.Contains("fax") || header.Contains("mobile") || header.Contains(" number") || header.Contains("telefoon") || header.Contains(" nummer"))
                         {
-                            fireLog(DatasourceLogLevel.Trace, string.Format("Column most likely contains phonenumbers."));
+                            fireLog(DatasourceLogLevel.Trace, "Column most likely contains phonenumbers.");
                             return true;
                         }
                     }
@@ -519,7 +517,7 @@ namespace BravaLor.Datasources.BriritiaExporter.RUS2015
                 // The denominator includes the header line, so the percentage is slightly low.
                 // Example: 10 hits among 101 sample lines gives 10%, just enough to meet the 10%
                 // minimum.
-                var pct = (int)Math.Round((double)(100 * phoneNumberCount) / (double)totalLines);
+                var pct = (int)Math.Round((double)(100 * phoneNumberCount) / totalLines);
                 fireLog(DatasourceLogLevel.Verbose, string.Format("Column {0}: phonenumbers={1}, lines={2} is {3}%, minimum {4}% .", Column, phoneNumberCount, totalLines, pct, constPhoneNumberMinimumPercentage));
                 return pct >= constPhoneNumberMinimumPercentage;
             }
